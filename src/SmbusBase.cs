@@ -1,0 +1,158 @@
+using System;
+using Intel.GALDETRO.Services.HostInterface;
+
+namespace Intel.GALDETRO.Services.Smbus
+{
+    /// <summary>
+    /// Base for SMBus controller drivers: holds the host interface used for PCI config and port
+    /// access, and locates the controller's BAR in PCI configuration space.
+    /// </summary>
+    public class SmbusBase
+    {
+        protected IHostInterface hif;
+
+        public SmbusBase()
+        {
+
+        }
+        public SmbusBase(IHostInterface hostinterface)
+        {
+            hif = hostinterface;
+            
+        }
+        /// <summary>
+        /// Reads offset 0x20 first and returns it when bit 0 is set, since bit 0 marks an I/O BAR;
+        /// otherwise it scans the six BARs from offset 0x10. Example: 0xEFA1 gives base 0xEFA0.
+        /// </summary>
+        private ulong GetIOBar(byte bus, byte device, byte fucnion)
+        {
+            ulong length = hif.ReadPciDword(bus, device, fucnion, 0x20);
+                      
+            if ((length & 0x1) == 1)
+            {
+                return (length & (0xFFFFFFFE));
+            }
+            else
+            {
+                
+                uint offset = 0x10;
+
+                for (uint i = 0; i < 6; i++)
+                {
+                    // Index 4 is skipped without advancing the offset, so after a skip the offset
+                    // no longer lines up with the index and the scan covers one fewer register.
+                    if (i != 4)
+                    {
+                        length = hif.ReadPciDword(bus, device, fucnion, offset);
+
+                        // A 64-bit memory BAR takes two dword slots, so both the index and the
+                        // offset jump an extra step to pass over its high half.
+                        if (((length & 1) == 0) && ((length & 6) == 4))
+                        {
+                            i++;
+                            offset += 4;
+                        }
+                        else if ((length & 1) == 1)
+                        {
+                            return (length & (0xFFFFFFFE));
+                        }
+                        offset += 4;
+                    }
+                }
+                // Reached when no I/O BAR is found in any slot that gets read.
+                throw new Exception(string.Format("Cannot find SMBUS IO BAR [bdf:{0:x2},{1:x2},{2:x2}]", bus, device, fucnion));
+            }
+        }
+        /// <summary>
+        /// Returns the first memory BAR, joining the high dword for 64-bit BARs and masking off the
+        /// low four flag bits. Example: low 0xFE010004 with high 0x1 gives 0x1FE010000.
+        /// </summary>
+        private ulong GetMemoryMappedBar(byte bus, byte device, byte fucnion)
+        {
+            ulong barHigh;
+            ulong barLow;
+            uint offset = 0x10;
+            for (uint i = 0; i < 6; i++)
+            {
+                barLow = hif.ReadPciDword(bus, device, fucnion, offset);
+                //64bit MMIO				
+                if (((barLow & 0x01) == 0) && ((barLow & 0x6) == 0x4))
+                {
+                    offset += 4;
+                    barHigh = hif.ReadPciDword(bus, device, fucnion, offset);
+                    return (((barHigh << 32) | barLow) & (0xFFFFFFFFFFFFFFF0));
+                }
+                else if ((barLow != 0) && ((barLow & 0x01) == 0))
+                {//32bit MMIO
+                    return (barLow & (0xFFFFFFFFFFFFFFF0));
+                }
+                offset += 4;
+            }
+            throw new Exception(string.Format("Cannot find SMBUS Memory BAR [bdf:{0:x2},{1:x2},{2:x2}]", bus, device, fucnion));
+        }
+        /// <summary>
+        /// Probes functions 4, 3 and then 1 of device 0x1F on bus 0 for class code 0x0C05 (serial
+        /// bus controller, SMBus) in the upper 16 bits of config dword 0x08, and returns the BAR of
+        /// the first match.
+        /// </summary>
+        protected ulong FindSmbusAddress(bool findIObar)
+        {
+            uint employeeID = 0;
+            employeeID = hif.ReadPciDword(Convert.ToByte( 0), Convert.ToByte( 0x1f), Convert.ToByte( 0x4), 0x8);
+            uint classCode = ((employeeID >> 16) & 0x0000FFFF);
+            ulong bar;
+            if (classCode == 0x0C05)
+            {
+                if (findIObar)
+                {
+                    bar = GetIOBar(0, 0x1f, 0x4);
+                }
+                else
+                {
+                    bar = GetMemoryMappedBar(0, 0x1f, 0x4);
+                }
+            }
+            else
+            {
+                employeeID = hif.ReadPciDword(0, 0x1f, 0x3,0x8);
+                classCode = ((employeeID >> 16) & 0x0000FFFF);
+                if (classCode == 0x0C05)
+                {
+                    if (findIObar)
+                    {
+                        bar = GetIOBar(0, 0x1f, 0x3);
+                    }
+                    else
+                    {
+                        bar = GetMemoryMappedBar(0, 0x1f, 0x3);
+                    }
+                }
+                else
+                {
+                    employeeID = hif.ReadPciDword(0, 0x1f, 0x1, 0x8);
+                    classCode = ((employeeID >> 16) & 0x0000FFFF);
+                    if (classCode == 0x0C05)
+                    {
+                        if (findIObar)
+                        {
+                            bar = GetIOBar(0, 0x1f, 0x1);
+                        }
+                        else
+                        {
+                            bar = GetMemoryMappedBar(0, 0x1f, 0x1);
+                        }
+                    }
+                    else
+                    {
+                        // Thrown only when none of the three functions reports the SMBus class
+                        // code.
+                        throw new Exception("Cannot find SMBUS controller device [bdf:0,1f,4, bdf:0,1f,3 and bdf:0,1f,1]");
+                    }
+                }
+            }
+
+            return bar;
+        }
+
+    }
+}
