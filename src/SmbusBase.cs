@@ -1,5 +1,6 @@
 using System;
 using Intel.GALDETRO.Services.HostInterface;
+using tutilities;
 
 namespace Intel.GALDETRO.Services.Smbus
 {
@@ -10,6 +11,8 @@ namespace Intel.GALDETRO.Services.Smbus
     public class SmbusBase
     {
         protected IHostInterface hif;
+
+        private const byte SMB_HCFG_I2C_EN = (1 << 2);
 
         public SmbusBase()
         {
@@ -154,5 +157,62 @@ namespace Intel.GALDETRO.Services.Smbus
             return bar;
         }
 
+        /// <summary>
+        /// Toggles bit 2 of PCI config byte 0x40 at the bus/device/function read from the INI
+        /// settings. When the current host interface cannot do PCI access, it swaps in a
+        /// PCI-capable one and afterwards reopens the original type, which replaces the hif
+        /// instance.
+        /// </summary>
+        protected void SetI2cEnable(bool I2CenableSetBit)
+        {
+            HostInterfaceType originalType = hif.GetInterfaceType();
+            if (hif.GetInterfaceType() != HostInterfaceType.PCI && hif.GetInterfaceType() != HostInterfaceType.ROOTKIT )
+            {
+                // read Bus:device:function, i2c enable bit in bdf info.
+                HInterfaceFactory.CloseInterface(hif);
+                try
+                {
+                    // The interface is closed before reopening, so if the open fails this object
+                    // is left holding a closed interface.
+                    hif = HInterfaceFactory.OpenInterface(HostInterfaceType.PCI, HostInterfaceType.ROOTKIT);
+
+                }
+                catch (Exception ex)
+                {
+                    throw ex;
+                }
+            }
+            byte[] bdf = new byte[4];
+
+
+            bdf = SytemINIoperations.GetSmbusBusDeviceFunctionPatameters();
+            //
+            byte hostConfig = (byte)hif.ReadPciByte(bdf[0], bdf[1], bdf[2], 0x40);
+ 
+            //Physically Enable or Disable I2C
+            if (I2CenableSetBit)
+            {
+                hif.WritePciByte(bdf[0], bdf[1], bdf[2], 0x40, (byte)(hostConfig|SMB_HCFG_I2C_EN)); //I2C ENABLE   
+            }
+            else
+            {
+                this.hif.WritePciByte(bdf[0], bdf[1], bdf[2], 0x40, (byte)(hostConfig & ~SMB_HCFG_I2C_EN));//I2C DISABLE
+            }
+          
+            // Retore Hostinterface
+            if (originalType != hif.GetInterfaceType())
+            {
+                HInterfaceFactory.CloseInterface(hif);
+                try
+                {
+                    hif = HInterfaceFactory.OpenInterface(originalType);
+
+                }
+                catch (Exception ex)
+                {
+                    throw ex;
+                }
+            }
+        }
     }
 }

@@ -63,7 +63,6 @@ namespace Intel.GALDETRO.Services.Smbus
         private const int BUS_ERROR_MAX_RETRY = 20;
 
         private const byte SMB_HCFG_OFF = 0x40;
-        private const byte SMB_HCFG_I2C_EN = (1 << 2);
 
         /// <summary>
         /// // 0001 1000
@@ -1035,63 +1034,5 @@ namespace Intel.GALDETRO.Services.Smbus
                 throw ex;
             }
         }
-
-        /// <summary>
-        /// Toggles bit 2 of PCI config byte 0x40 at the bus/device/function read from the INI
-        /// settings. When the current host interface cannot do PCI access, it swaps in a
-        /// PCI-capable one and afterwards reopens the original type, which replaces the hif
-        /// instance.
-        /// </summary>
-        private void SetI2cEnable(bool I2CenableSetBit)
-        {
-            HostInterfaceType originalType = hif.GetInterfaceType();
-            if (hif.GetInterfaceType() != HostInterfaceType.PCI && hif.GetInterfaceType() != HostInterfaceType.ROOTKIT )
-            {
-                // read Bus:device:function, i2c enable bit in bdf info.
-                HInterfaceFactory.CloseInterface(hif);
-                try
-                {
-                    // The interface is closed before reopening, so if the open fails this object
-                    // is left holding a closed interface.
-                    hif = HInterfaceFactory.OpenInterface(HostInterfaceType.PCI, HostInterfaceType.ROOTKIT);
-
-                }
-                catch (Exception ex)
-                {
-                    throw ex;
-                }
-            }
-            byte[] bdf = new byte[4];
-
-
-            bdf = SytemINIoperations.GetSmbusBusDeviceFunctionPatameters();
-            //
-            byte hostConfig = (byte)hif.ReadPciByte(bdf[0], bdf[1], bdf[2], 0x40);
- 
-            //Physically Enable or Disable I2C
-            if (I2CenableSetBit)
-            {
-                hif.WritePciByte(bdf[0], bdf[1], bdf[2], 0x40, (byte)(hostConfig|SMB_HCFG_I2C_EN)); //I2C ENABLE   
-            }
-            else
-            {
-                this.hif.WritePciByte(bdf[0], bdf[1], bdf[2], 0x40, (byte)(hostConfig & ~SMB_HCFG_I2C_EN));//I2C DISABLE
-            }
-          
-            // Retore Hostinterface
-            if (originalType != hif.GetInterfaceType())
-            {
-                HInterfaceFactory.CloseInterface(hif);
-                try
-                {
-                    hif = HInterfaceFactory.OpenInterface(originalType);
-
-                }
-                catch (Exception ex)
-                {
-                    throw ex;
-                }
-            }
-        }       
     }
 }

@@ -1110,6 +1110,94 @@ namespace Intel.GALDETRO.Services.Smbus
 
         }
 
+        /// <summary>
+        /// Reads numberOfBytes bytes from an I2C device, starting at offset, one byte at a time
+        /// from HBD. I2C is enabled in the controller's PCI config space for the read only.
+        /// </summary>
+        /// <param name="devAddr">7-bit slave device address</param>
+        /// <param name="offset">device offset, sent in HD1</param>
+        /// <param name="numberOfBytes">number of bytes to read</param>
+        /// <returns>the bytes read</returns>
+        public byte[] I2CRead(byte devAddr, byte offset, int numberOfBytes)
+        {
+            byte I2CenableSetBit = SMB_HCFG_OFF;
+            UInt32 regValue;
+            UInt32 status;
+
+            try
+            {
+                deviceAddress = devAddr;
+
+                SetI2cEnable(true);
+
+                // clear i2c read field
+                hif.HTwriteUint(smbaseAddress, (UInt32)SMB_HCTL_CMD_I2C_READ << 16);
+
+                // clear AUXC, so that HCTL reads leave the HBD index alone
+                regValue = hif.HTreadUint(smbaseAddress + 0x0C);
+                hif.HTwriteUint(smbaseAddress + 0x0C, regValue & 0xFFFF00FF);
+
+                // lowest bit specify it's a reading command, offset goes to HD1
+                devAddr |= 0x01;
+                hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)devAddr | ((UInt32)offset << 16));
+
+                // As in SmbusIO, 0x40 is also the start bit: this write starts the transfer and the
+                // read-modify-write that follows starts it again.
+                hif.HTwriteUint(smbaseAddress, (UInt32)(I2CenableSetBit | SMB_HCTL_CMD_I2C_READ) << 16);
+
+                regValue = hif.HTreadUint(smbaseAddress);
+                hif.HTwriteUint(smbaseAddress, (regValue & 0xFFFFFF00) | ((UInt32)SMB_HCTL_START << 16));
+
+                //host busy ?
+                do
+                {
+                    status = hif.HTreadUint(smbaseAddress);
+                }
+                while ((status & 0x80) == 0x80);
+
+                GetSmbusStatus();
+
+                byte[] readData = new byte[numberOfBytes];
+
+                for (int i = 0; i < numberOfBytes; i++)
+                {
+                    // The last-byte flag is set before the final byte is waited for. The HSTS byte
+                    // is written as zero so that no status is cleared.
+                    if (i == (numberOfBytes - 1))
+                    {
+                        regValue = hif.HTreadUint(smbaseAddress);
+                        hif.HTwriteUint(smbaseAddress, (regValue & 0xFFFFFF00) | ((UInt32)SMB_HCTL_LAST_BYTE << 16));
+                    }
+
+                    do
+                    {
+                        status = hif.HTreadUint(smbaseAddress);
+                    }
+                    while ((status & 0x80) == 0x80);
+
+                    // HBD is bits 24-31 of the offset-4 dword
+                    readData[i] = (byte)((hif.HTreadUint(smbaseAddress + 0x4) & 0xFF000000) >> 24);
+
+                    // clears the byte-done status and keeps HCTL and HCMD
+                    hif.HTwriteUint(smbaseAddress, (status & 0xFFFFFF00) | bClearSticky);
+                }
+
+                // clear the last-byte flag
+                regValue = hif.HTreadUint(smbaseAddress);
+                hif.HTwriteUint(smbaseAddress, regValue & 0xFFFFFF00 & ~((UInt32)SMB_HCTL_LAST_BYTE << 16));
+
+                SetI2cEnable(false);
+
+                hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky & 0xff));
+
+                return readData;
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+        }
+
         #endregion
 
     }
