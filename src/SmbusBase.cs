@@ -42,8 +42,8 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 for (uint i = 0; i < 6; i++)
                 {
-                    // Index 4 is skipped without advancing the offset, so after a skip the offset
-                    // no longer lines up with the index and the scan covers one fewer register.
+                    // Index 4 is offset 0x20, already read above, so it is skipped; the offset
+                    // still advances past it.
                     if (i != 4)
                     {
                         length = hif.ReadPciDword(bus, device, fucnion, offset);
@@ -59,8 +59,8 @@ namespace Intel.GALDETRO.Services.Smbus
                         {
                             return (length & (0xFFFFFFFE));
                         }
-                        offset += 4;
                     }
+                    offset += 4;
                 }
                 // Reached when no I/O BAR is found in any slot that gets read.
                 throw new Exception(string.Format("Cannot find SMBUS IO BAR [bdf:{0:x2},{1:x2},{2:x2}]", bus, device, fucnion));
