@@ -95,7 +95,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 catch (Exception ex2)
                 {
                     
-                    throw new Exception(string.Format("Failed to Init SMBUS Controller! Host interface:{0} . MMIO access error: {1} , IO access error:{2})", hif.GetInterfaceName(), ex1.Message, ex2.Message));
+                    throw new Exception(string.Format("Failed to Init SMBUS Controller! Host interface:{0} . MMIO access error: {1} , IO access error:{2})", hif?.GetInterfaceName(), ex1.Message, ex2.Message));
                 }
             }
 
@@ -119,7 +119,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
                 catch (Exception ex1)
                 {                    
-                    throw new Exception(string.Format("Failed to Init SMBUS Controller! Host interface:{0} . MMIO access error: {1} , IO access error:{2})", hif.GetInterfaceName(), ex1.Message, ex2.Message));
+                    throw new Exception(string.Format("Failed to Init SMBUS Controller! Host interface:{0} . MMIO access error: {1} , IO access error:{2})", hif?.GetInterfaceName(), ex1.Message, ex2.Message));
                 }
             }
         }
