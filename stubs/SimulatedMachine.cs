@@ -252,8 +252,7 @@ namespace Intel.GALDETRO.Services.HostInterface
             bool read = (registers[TSA] & 1) == 1;
             int protocol = (registers[HCTL] >> 2) & 0x7;
             Eeprom eeprom = Device("pch", (uint)(registers[TSA] & 0xFE));
-            bool i2cEnabled = (ReadConfig(0x00, 0x1F, 4, 0x40, 1) & HCFG_I2C_EN) != 0;
-            if (eeprom == null || (protocol == 6 && !i2cEnabled))
+            if (eeprom == null || (protocol == 6 && (ReadConfig(0x00, 0x1F, 4, 0x40, 1) & HCFG_I2C_EN) == 0))
             {
                 registers[HSTS] = HSTS_DEVICE_ERROR;
                 return;
