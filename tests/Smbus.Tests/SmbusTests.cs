@@ -55,22 +55,24 @@ namespace Smbus.Tests
         public void OpenFindsAnIoBarPastBar4()
         {
             IHostInterface hif = Hif();
-            try
+            void SetBar(uint offset, uint value)
             {
                 for (uint i = 0; i < 4; i++)
                 {
-                    hif.WritePciByte(0, 0x1F, 4, 0x20 + i, 0);
-                    hif.WritePciByte(0, 0x1F, 4, 0x24 + i, (byte)((IoBase | 1) >> (int)(8 * i)));
+                    hif.WritePciByte(0, 0x1F, 4, offset + i, (byte)(value >> (int)(8 * i)));
                 }
+            }
+
+            SetBar(0x20, 0);
+            SetBar(0x24, IoBase | 1);
+            try
+            {
                 SmbusInterfaceFactory.OpenInterface(SMBUS_INTERFACE_TYPE.IO_MAPPED, hif).QuickWR(0xA0);
             }
             finally
             {
-                for (uint i = 0; i < 4; i++)
-                {
-                    hif.WritePciByte(0, 0x1F, 4, 0x20 + i, (byte)((IoBase | 1) >> (int)(8 * i)));
-                    hif.WritePciByte(0, 0x1F, 4, 0x24 + i, 0);
-                }
+                SetBar(0x24, 0);
+                SetBar(0x20, IoBase | 1);
             }
         }
 
