@@ -313,6 +313,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     ii++;
                 }
                 //
+                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 // Clear STATUS register
                 this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
             }
@@ -359,6 +360,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     ii++;
                 }
                 //
+                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 byte data;
                 data = this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD0);
                 //
@@ -409,6 +411,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     ii++;
                 }
                 //
+                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 //read status to clear status bits
                 this.hif.HTIOwriteByte(smbaseAddress, 0xbf);       
             }
@@ -457,6 +460,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
                     ii++;
                 }    
+                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
 
                 //read status to clear status bits
                 this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
@@ -505,6 +509,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     if (busErrorStatus != ERR_BUS_ERROR) break;
                     ii++;
                 }
+                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 ////      
                 //// reg: SMB Host Data 0
                 readData = this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD0);

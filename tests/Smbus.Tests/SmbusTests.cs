@@ -107,6 +107,16 @@ namespace Smbus.Tests
             smbus.ByteW(device, 0x10);
             Assert.Equal(0x5A, smbus.ByteR(device));
             Assert.Equal(0xC3, smbus.ByteR(device));
+
+            // a bus error on every try is reported, not taken for a transfer
+            StuckStatusHostInterface stuck = new StuckStatusHostInterface(HostInterfaceType.PCI);
+            smbus = SmbusInterfaceFactory.OpenInterface(type, stuck);
+            stuck.Status = 0x08;
+            Assert.Equal("Bus error time out!", Assert.Throws<Exception>(() => smbus.QuickWR(device)).Message);
+            Assert.Equal("Bus error time out!", Assert.Throws<Exception>(() => smbus.ByteW(device, 0x10)).Message);
+            Assert.Equal("Bus error time out!", Assert.Throws<Exception>(() => smbus.ByteR(device)).Message);
+            Assert.Equal("Bus error time out!", Assert.Throws<Exception>(() => smbus.ByteDataW(device, 0x10, 0x00)).Message);
+            Assert.Equal("Bus error time out!", Assert.Throws<Exception>(() => smbus.ByteDataR(device, 0x10)).Message);
         }
 
         [Theory]
