@@ -90,8 +90,7 @@ namespace Intel.GALDETRO.Services.Smbus
         private byte deviceAddress = 0;
         public SmbusIO() { }
         /// <summary>
-        /// initDone starts true here. SmbusInit only ever clears it, and never sets it back once it
-        /// is false.
+        /// initDone starts true here; SmbusInit sets it again from each check of the controller.
         /// </summary>
         public SmbusIO(IHostInterface hif): base(hif)
         {
@@ -113,6 +112,7 @@ namespace Intel.GALDETRO.Services.Smbus
         public bool SmbusInit(ulong controllerBaseAddress)
         {
             smbaseAddress = (uint)controllerBaseAddress;
+            initDone = true;
             uint ret = SMBfree();
             if (ret != 0)
             {
@@ -236,7 +236,7 @@ namespace Intel.GALDETRO.Services.Smbus
                             return ERR_BUS_ERROR;
 
                         // An all-ones status keeps polling without sleeping. If it persists the
-                        // loop ends and 0 is returned, the same as success.
+                        // loop ends and it is reported as an unknown error.
                         case (0x0f):      // unknown situation, all bit are set
                             statusDescription = "Unknown error!";
                             break;
@@ -249,7 +249,7 @@ namespace Intel.GALDETRO.Services.Smbus
             }
             // Reached only when the loop ends without a decision, which happens through the 0x0F
             // case.
-            return 0x0;
+            throw new Exception("Unknown error! status: " + latestStatus.ToString("X"));
         }
         /// <summary>
         /// Decodes any status byte the same way GetSmbusStatus does, without touching hardware.

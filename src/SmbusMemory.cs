@@ -97,7 +97,7 @@ namespace Intel.GALDETRO.Services.Smbus
         #region constructors and public methods
 
         /// <summary>
-        /// This constructor leaves initDone false, so a later SmbusInit reports failure.
+        /// This constructor leaves initDone false until SmbusInit sets it.
         /// </summary>
         public SmbusMemory()
         {
@@ -105,7 +105,7 @@ namespace Intel.GALDETRO.Services.Smbus
         }
 
         /// <summary>
-        /// initDone starts true here. SmbusInit can only clear it, never set it back.
+        /// initDone starts true here; SmbusInit sets it again from each check of the controller.
         /// </summary>
         public SmbusMemory(IHostInterface hif)
             : base(hif)
@@ -135,6 +135,7 @@ namespace Intel.GALDETRO.Services.Smbus
         public bool SmbusInit(UInt64 controllerBaseAddress)
         {
             smbaseAddress = controllerBaseAddress;
+            initDone = true;
 
             UInt32 busy = SMBfree();
             if (busy != 0)
