@@ -978,20 +978,26 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 //host busy ?
                 byte status = 0;
+                // A byte-done bit still set after 20 polls 1 ms apart ends the read as a hang.
+                int hangCount = 0;
 
                 do
                 {
                     status = this.hif.HTIOreadByte(smbaseAddress);
 
                     status &= 0x80;
+                    if (status == 0x80)
+                    {
+                        if (++hangCount == BUS_ERROR_MAX_RETRY) throw new Exception("Controller is hanged! status: " + status.ToString("X"));
+                        Thread.Sleep(1);
+                    }
                 }
                 while (status == 0x80);
 
 
 
-                // The return value is ignored. A bus error does not stop the read; only a thrown
-                // status does.
-                GetSmbusStatus();
+                // A bus error ends the read, as a thrown status does.
+                if (GetSmbusStatus() == ERR_BUS_ERROR) throw new Exception(string.Format("Bus error! device address:{0:x2} ", deviceAddress));
 
                 byte tmp;
                 //
@@ -1008,11 +1014,17 @@ namespace Intel.GALDETRO.Services.Smbus
                         hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCTL, (byte)(tmp | SMB_HCTL_LAST_BYTE));
                     }
 
+                    hangCount = 0;
                     do
                     {
                         status = this.hif.HTIOreadByte(smbaseAddress);
                         //
                         status &= 0x80;
+                        if (status == 0x80)
+                        {
+                            if (++hangCount == BUS_ERROR_MAX_RETRY) throw new Exception("Controller is hanged! status: " + status.ToString("X"));
+                            Thread.Sleep(1);
+                        }
                     }
                     while (status == 0x80);
 
@@ -1036,6 +1048,8 @@ namespace Intel.GALDETRO.Services.Smbus
             }
             catch (Exception ex)
             {
+                // I2C is turned off on a failed read too, so later SMBus transactions do not run in it.
+                SetI2cEnable(false);
                 throw ex;
             }
         }

@@ -1150,13 +1150,21 @@ namespace Intel.GALDETRO.Services.Smbus
                 hif.HTwriteUint(smbaseAddress, (regValue & 0xFFFFFF00) | ((UInt32)SMB_HCTL_START << 16));
 
                 //host busy ?
+                // As in SmbusIO, a byte-done bit still set after 20 polls 1 ms apart ends the read as a hang.
+                int hangCount = 0;
                 do
                 {
                     status = hif.HTreadUint(smbaseAddress);
+                    if ((status & 0x80) == 0x80)
+                    {
+                        if (++hangCount == BUS_ERROR_MAX_RETRY) throw new Exception("Controller is hanged! status: " + status.ToString("X"));
+                        Thread.Sleep(1);
+                    }
                 }
                 while ((status & 0x80) == 0x80);
 
-                GetSmbusStatus();
+                // A bus error ends the read, as a thrown status does.
+                if (GetSmbusStatus() == ERR_BUS_ERROR) throw new Exception(string.Format("Bus error! device address:{0:x2} ", deviceAddress));
 
                 byte[] readData = new byte[numberOfBytes];
 
@@ -1170,9 +1178,15 @@ namespace Intel.GALDETRO.Services.Smbus
                         hif.HTwriteUint(smbaseAddress, (regValue & 0xFFFFFF00) | ((UInt32)SMB_HCTL_LAST_BYTE << 16));
                     }
 
+                    hangCount = 0;
                     do
                     {
                         status = hif.HTreadUint(smbaseAddress);
+                        if ((status & 0x80) == 0x80)
+                        {
+                            if (++hangCount == BUS_ERROR_MAX_RETRY) throw new Exception("Controller is hanged! status: " + status.ToString("X"));
+                            Thread.Sleep(1);
+                        }
                     }
                     while ((status & 0x80) == 0x80);
 
@@ -1195,6 +1209,8 @@ namespace Intel.GALDETRO.Services.Smbus
             }
             catch (Exception ex)
             {
+                // I2C is turned off on a failed read too, so later SMBus transactions do not run in it.
+                SetI2cEnable(false);
                 throw ex;
             }
         }

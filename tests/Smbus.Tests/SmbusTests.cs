@@ -171,6 +171,17 @@ namespace Smbus.Tests
             Assert.Equal(new byte[] { 0x61, 0x62, 0x63 }, smbus.I2CRead(device, 0x40, 3));
             Assert.Equal(0, hif.ReadPciByte(0, 0x1F, 4, 0x40) & 0x04);
             Assert.Equal(0x61, smbus.ByteDataR(device, 0x40));
+
+            // a read that fails turns I2C off too: no device, a bus error, a byte-done bit that stays set
+            Assert.StartsWith("Device error!", Assert.Throws<Exception>(() => smbus.I2CRead(0xB0, 0x40, 3)).Message);
+            Assert.Equal(0, hif.ReadPciByte(0, 0x1F, 4, 0x40) & 0x04);
+            StuckStatusHostInterface stuck = new StuckStatusHostInterface(HostInterfaceType.PCI);
+            smbus = SmbusInterfaceFactory.OpenInterface(type, stuck);
+            stuck.Status = 0x08;
+            Assert.StartsWith("Bus error!", Assert.Throws<Exception>(() => smbus.I2CRead(device, 0x40, 3)).Message);
+            stuck.Status = 0x80;
+            Assert.StartsWith("Controller is hanged!", Assert.Throws<Exception>(() => smbus.I2CRead(device, 0x40, 3)).Message);
+            Assert.Equal(0, hif.ReadPciByte(0, 0x1F, 4, 0x40) & 0x04);
         }
 
         [Theory]
