@@ -259,8 +259,8 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 CheckBusy();
 
-                // Spins with no limit until either RDO or SBE is set; a controller that never sets
-                // either leaves the caller stuck here.
+                // Waits until either RDO or SBE is set; a controller that sets neither within 1001
+                // reads fails the read below.
                 smbStatReg = WaitForData();
 
 
@@ -315,8 +315,8 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 smbCmdReg = 0;
                 smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, offset, SMB_CMD_BITS.SMB_BA.startBit, SMB_CMD_BITS.SMB_BA.endBit);
-                // Unlike ReadSmb, the address is not reduced here, so the caller must already pass
-                // the value the SA field expects.
+                // As in ReadSmb, the 8-bit address is reduced to the SA field's bits 3..1.
+                devAddr = (byte)((devAddr & 0x0E) >> 1);
                 smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, devAddr, SMB_CMD_BITS.SMB_SA.startBit, SMB_CMD_BITS.SMB_SA.endBit);
                 smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, data, SMB_CMD_BITS.SMB_WDATA.startBit, SMB_CMD_BITS.SMB_WDATA.endBit);
                 smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, 0x1, SMB_CMD_BITS.SMB_WRT_CMD.startBit, SMB_CMD_BITS.SMB_WRT_CMD.endBit);//SMB_WRT_CMD =1 write
@@ -376,8 +376,11 @@ namespace Intel.GALDETRO.Services.Smbus
 
             try
             {
+                // bounded as in CheckBusy
+                int count = 0;
+                int max_count = 1000;
                 smbStatReg = hif.ReadPciDword(pciexbar, bus, device, function, smbStatRegOffset);//READ_PCI_DWORD
-                while ((!tutilities.BitsOperations.IsBitInHightLevel(smbStatReg, SMB_STAT_REG_BITS.SMB_RDO.startBit)) && (!tutilities.BitsOperations.IsBitInHightLevel(smbStatReg, SMB_STAT_REG_BITS.SMB_SBE.startBit)))
+                while ((!tutilities.BitsOperations.IsBitInHightLevel(smbStatReg, SMB_STAT_REG_BITS.SMB_RDO.startBit)) && (!tutilities.BitsOperations.IsBitInHightLevel(smbStatReg, SMB_STAT_REG_BITS.SMB_SBE.startBit)) && (count++ < max_count))
                 {
                     smbStatReg = hif.ReadPciDword(pciexbar, bus, device, function, smbStatRegOffset);
 

@@ -25,10 +25,9 @@ namespace SmbusExample
             SmbusInterfaceFactory.CloseInterface(smbus);
             HInterfaceFactory.CloseInterface(hif);
 
-            // WriteSmb takes the SA field (2), ReadSmb the 8-bit address (0xA4): the same device.
             UncoreSmbus uncore = new UncoreSmbus();
             uncore.SMBusInit(0, 0);
-            uncore.WriteSmb(2, 0x30, 0x6C);
+            uncore.WriteSmb(0xA4, 0x30, 0x6C);
             Console.WriteLine("uncore byte at 0xA4:30 = 0x{0:X2}", uncore.ReadSmb(0xA4, 0x30));
         }
     }

@@ -15,12 +15,11 @@ namespace Smbus.Tests
         {
             UncoreSmbus uncore = new UncoreSmbus();
             uncore.SMBusInit(1, 1);
-            // WriteSmb takes the SA field, ReadSmb the 8-bit address: both are device 0xA6
-            uncore.WriteSmb(3, 0x20, 0x5A);
+            uncore.WriteSmb(0xA6, 0x20, 0x5A);
             Assert.Equal(0x5Au, uncore.ReadSmb(0xA6, 0x20));
 
             uncore.WordAccess = UncoreSmbus.SmbusWordAccess.Enable;
-            uncore.WriteSmb(3, 0x22, 0xBEEF);
+            uncore.WriteSmb(0xA6, 0x22, 0xBEEF);
             Assert.Equal(0xBEEFu, uncore.ReadSmb(0xA6, 0x22));
             uncore.WordAccess = UncoreSmbus.SmbusWordAccess.Disable;
             Assert.Equal(0xEFu, uncore.ReadSmb(0xA6, 0x22));
@@ -39,6 +38,13 @@ namespace Smbus.Tests
             UncoreSmbus uncore = new UncoreSmbus();
             uncore.SMBusInit(0, 0);
             uncore.SMB_DTI = 0x3;
+            Assert.Equal("Can not read data from device 02,offset 10", Assert.Throws<Exception>(() => uncore.ReadSmb(0xA4, 0x10)).Message);
+
+            // so does a controller that never reports data or an error
+            StuckStatusHostInterface stuck = new StuckStatusHostInterface(HostInterfaceType.CLI);
+            uncore = new UncoreSmbus(stuck);
+            uncore.SMBusInit(0, 0);
+            stuck.Status = 0;
             Assert.Equal("Can not read data from device 02,offset 10", Assert.Throws<Exception>(() => uncore.ReadSmb(0xA4, 0x10)).Message);
         }
 
