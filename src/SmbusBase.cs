@@ -27,13 +27,13 @@ namespace Intel.GALDETRO.Services.Smbus
         /// Reads offset 0x20 first and returns it when bit 0 is set, since bit 0 marks an I/O BAR;
         /// otherwise it scans the six BARs from offset 0x10. Example: 0xEFA1 gives base 0xEFA0.
         /// </summary>
-        private ulong GetIOBar(byte bus, byte device, byte fucnion)
+        private ulong GetIOBar(byte bus, byte device, byte function)
         {
-            ulong length = hif.ReadPciDword(bus, device, fucnion, 0x20);
+            ulong bar = hif.ReadPciDword(bus, device, function, 0x20);
                       
-            if ((length & 0x1) == 1)
+            if ((bar & 0x1) == 1)
             {
-                return (length & (0xFFFFFFFE));
+                return (bar & (0xFFFFFFFE));
             }
             else
             {
@@ -46,43 +46,43 @@ namespace Intel.GALDETRO.Services.Smbus
                     // still advances past it.
                     if (i != 4)
                     {
-                        length = hif.ReadPciDword(bus, device, fucnion, offset);
+                        bar = hif.ReadPciDword(bus, device, function, offset);
 
                         // A 64-bit memory BAR takes two dword slots, so both the index and the
                         // offset jump an extra step to pass over its high half.
-                        if (((length & 1) == 0) && ((length & 6) == 4))
+                        if (((bar & 1) == 0) && ((bar & 6) == 4))
                         {
                             i++;
                             offset += 4;
                         }
-                        else if ((length & 1) == 1)
+                        else if ((bar & 1) == 1)
                         {
-                            return (length & (0xFFFFFFFE));
+                            return (bar & (0xFFFFFFFE));
                         }
                     }
                     offset += 4;
                 }
                 // Reached when no I/O BAR is found in any slot that gets read.
-                throw new Exception(string.Format("Cannot find SMBUS IO BAR [bdf:{0:x2},{1:x2},{2:x2}]", bus, device, fucnion));
+                throw new Exception(string.Format("Cannot find SMBUS IO BAR [bdf:{0:x2},{1:x2},{2:x2}]", bus, device, function));
             }
         }
         /// <summary>
         /// Returns the first memory BAR, joining the high dword for 64-bit BARs and masking off the
         /// low four flag bits. Example: low 0xFE010004 with high 0x1 gives 0x1FE010000.
         /// </summary>
-        private ulong GetMemoryMappedBar(byte bus, byte device, byte fucnion)
+        private ulong GetMemoryMappedBar(byte bus, byte device, byte function)
         {
             ulong barHigh;
             ulong barLow;
             uint offset = 0x10;
             for (uint i = 0; i < 6; i++)
             {
-                barLow = hif.ReadPciDword(bus, device, fucnion, offset);
+                barLow = hif.ReadPciDword(bus, device, function, offset);
                 //64bit MMIO				
                 if (((barLow & 0x01) == 0) && ((barLow & 0x6) == 0x4))
                 {
                     offset += 4;
-                    barHigh = hif.ReadPciDword(bus, device, fucnion, offset);
+                    barHigh = hif.ReadPciDword(bus, device, function, offset);
                     return (((barHigh << 32) | barLow) & (0xFFFFFFFFFFFFFFF0));
                 }
                 else if ((barLow != 0) && ((barLow & 0x01) == 0))
@@ -91,7 +91,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
                 offset += 4;
             }
-            throw new Exception(string.Format("Cannot find SMBUS Memory BAR [bdf:{0:x2},{1:x2},{2:x2}]", bus, device, fucnion));
+            throw new Exception(string.Format("Cannot find SMBUS Memory BAR [bdf:{0:x2},{1:x2},{2:x2}]", bus, device, function));
         }
         /// <summary>
         /// Probes functions 4, 3 and then 1 of device 0x1F on bus 0 for class code 0x0C05 (serial
@@ -100,9 +100,8 @@ namespace Intel.GALDETRO.Services.Smbus
         /// </summary>
         protected ulong FindSmbusAddress(bool findIObar)
         {
-            uint employeeID = 0;
-            employeeID = hif.ReadPciDword(Convert.ToByte( 0), Convert.ToByte( 0x1f), Convert.ToByte( 0x4), 0x8);
-            uint classCode = ((employeeID >> 16) & 0x0000FFFF);
+            uint classRegister = hif.ReadPciDword(0, 0x1f, 0x4, 0x8);
+            uint classCode = ((classRegister >> 16) & 0x0000FFFF);
             ulong bar;
             if (classCode == 0x0C05)
             {
@@ -117,8 +116,8 @@ namespace Intel.GALDETRO.Services.Smbus
             }
             else
             {
-                employeeID = hif.ReadPciDword(0, 0x1f, 0x3,0x8);
-                classCode = ((employeeID >> 16) & 0x0000FFFF);
+                classRegister = hif.ReadPciDword(0, 0x1f, 0x3,0x8);
+                classCode = ((classRegister >> 16) & 0x0000FFFF);
                 if (classCode == 0x0C05)
                 {
                     if (findIObar)
@@ -132,8 +131,8 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
                 else
                 {
-                    employeeID = hif.ReadPciDword(0, 0x1f, 0x1, 0x8);
-                    classCode = ((employeeID >> 16) & 0x0000FFFF);
+                    classRegister = hif.ReadPciDword(0, 0x1f, 0x1, 0x8);
+                    classCode = ((classRegister >> 16) & 0x0000FFFF);
                     if (classCode == 0x0C05)
                     {
                         if (findIObar)
@@ -182,12 +181,9 @@ namespace Intel.GALDETRO.Services.Smbus
                     throw ex;
                 }
             }
-            byte[] bdf = new byte[4];
-
-
-            bdf = SytemINIoperations.GetSmbusBusDeviceFunctionPatameters();
+            byte[] bdf = SytemINIoperations.GetSmbusBusDeviceFunctionPatameters();
             //
-            byte hostConfig = (byte)hif.ReadPciByte(bdf[0], bdf[1], bdf[2], 0x40);
+            byte hostConfig = hif.ReadPciByte(bdf[0], bdf[1], bdf[2], 0x40);
  
             //Physically Enable or Disable I2C
             if (I2CenableSetBit)
