@@ -77,7 +77,7 @@ namespace Intel.GALDETRO.Services.Smbus
         /// Retry counter shared at instance level by the byte and word methods, so concurrent calls
         /// on one instance interfere with each other.
         /// </summary>
-        uint ii = 0;
+        uint attempt = 0;
 
         private bool initDone = false;
         private byte latestStatus = 0;
@@ -289,8 +289,8 @@ namespace Intel.GALDETRO.Services.Smbus
             {
                 deviceAddress = devAddr;
                 // set address 
-                ii = 0;
-                while (ii < BUS_ERROR_MAX_RETRY)
+                attempt = 0;
+                while (attempt < BUS_ERROR_MAX_RETRY)
                 {
                     this.hif.HTIOwriteByte(smbaseAddress + SMB_OFF_TSA, devAddr);//write the device address to the transmit slave address register
                     this.hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCTL, SMB_HCTL_CMD_QUICK);// Set operation as Write
@@ -310,10 +310,10 @@ namespace Intel.GALDETRO.Services.Smbus
                     }
                     //
                     if (busErrorStatus != ERR_BUS_ERROR) break;
-                    ii++;
+                    attempt++;
                 }
                 //
-                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
+                if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 // Clear STATUS register
                 this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
             }
@@ -337,8 +337,8 @@ namespace Intel.GALDETRO.Services.Smbus
             {
                 deviceAddress = devAddr;
                 // set address 
-                ii = 0;
-                while (ii < BUS_ERROR_MAX_RETRY)
+                attempt = 0;
+                while (attempt < BUS_ERROR_MAX_RETRY)
                 {
                     devAddr |= 0x01;
 
@@ -357,10 +357,10 @@ namespace Intel.GALDETRO.Services.Smbus
                     //
                     if (busErrorStatus != ERR_BUS_ERROR) break;
 
-                    ii++;
+                    attempt++;
                 }
                 //
-                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
+                if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 byte data;
                 data = this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD0);
                 //
@@ -388,8 +388,8 @@ namespace Intel.GALDETRO.Services.Smbus
             {
                 deviceAddress = devAddr;
                 // set address 
-                ii = 0;
-                while (ii < BUS_ERROR_MAX_RETRY)
+                attempt = 0;
+                while (attempt < BUS_ERROR_MAX_RETRY)
                 {
                     hif.HTIOwriteByte(smbaseAddress + SMB_OFF_TSA, devAddr);
                     this.hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCMD, devOffset);
@@ -408,10 +408,10 @@ namespace Intel.GALDETRO.Services.Smbus
                     //
                     if (busErrorStatus != ERR_BUS_ERROR) break;
 
-                    ii++;
+                    attempt++;
                 }
                 //
-                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
+                if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 //read status to clear status bits
                 this.hif.HTIOwriteByte(smbaseAddress, 0xbf);       
             }
@@ -437,8 +437,8 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 deviceAddress = devAddr;
                 // set address 
-                ii = 0;
-                while (ii < BUS_ERROR_MAX_RETRY)
+                attempt = 0;
+                while (attempt < BUS_ERROR_MAX_RETRY)
                 {
                     hif.HTIOwriteByte(smbaseAddress + SMB_OFF_TSA, devAddr);//write the device address to the transmit slave address register
                     this.hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCMD, devOffset);
@@ -458,9 +458,9 @@ namespace Intel.GALDETRO.Services.Smbus
                     //check bus error
                     if (busErrorStatus != ERR_BUS_ERROR) break;
 
-                    ii++;
+                    attempt++;
                 }    
-                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
+                if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
 
                 //read status to clear status bits
                 this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
@@ -487,8 +487,8 @@ namespace Intel.GALDETRO.Services.Smbus
             {
                 deviceAddress = devAddr;
                 // set address 
-                ii = 0;
-                while (ii < BUS_ERROR_MAX_RETRY)
+                attempt = 0;
+                while (attempt < BUS_ERROR_MAX_RETRY)
                 {
                     devAddr |= 0x01;
                     hif.HTIOwriteByte(smbaseAddress + SMB_OFF_TSA, devAddr);//write the device address to the transmit slave address register
@@ -507,9 +507,9 @@ namespace Intel.GALDETRO.Services.Smbus
 
                     //check bus error    
                     if (busErrorStatus != ERR_BUS_ERROR) break;
-                    ii++;
+                    attempt++;
                 }
-                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
+                if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 ////      
                 //// reg: SMB Host Data 0
                 readData = this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD0);
@@ -543,8 +543,8 @@ namespace Intel.GALDETRO.Services.Smbus
             {
                 deviceAddress = devAddr;
                 // set address 
-                ii = 0;
-                while (ii < BUS_ERROR_MAX_RETRY)
+                attempt = 0;
+                while (attempt < BUS_ERROR_MAX_RETRY)
                 {
                     hif.HTIOwriteByte(smbaseAddress + SMB_OFF_TSA, devAddr);
                     hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCMD, devOffset);
@@ -569,10 +569,10 @@ namespace Intel.GALDETRO.Services.Smbus
                     }
                     if (busErrorStatus != ERR_BUS_ERROR) break;
 
-                    ii++;
+                    attempt++;
                 }
                 //
-                if (ii == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
+                if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 //
                 //read status to clear status bits
                 this.hif.HTIOwriteByte(smbaseAddress, 0xbf);

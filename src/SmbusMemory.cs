@@ -91,7 +91,7 @@ namespace Intel.GALDETRO.Services.Smbus
         /// Shared loop counter for the transfer methods. It is a field rather than a local, so it
         /// still holds its last value after the loop when the method checks for exhaustion.
         /// </summary>
-        private UInt32 ii;
+        private UInt32 attempt;
         private byte deviceAddress;
 
         #region constructors and public methods
@@ -248,7 +248,7 @@ namespace Intel.GALDETRO.Services.Smbus
             UInt32 status = 0;
 
 
-            for (var ii = 0; ii < 50; ii++)
+            for (var i = 0; i < 50; i++)
             {
                 status = hif.HTreadUint( smbaseAddress);
                 // Only the low four bits are kept, so status bits 4-7 do not affect the decision.
@@ -370,7 +370,7 @@ namespace Intel.GALDETRO.Services.Smbus
             try
             {
                 deviceAddress = devAddr;
-                for (ii = 0; ii < BUS_ERROR_MAX_RETRY; ii++)
+                for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
 
                     hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)devAddr);
@@ -393,9 +393,9 @@ namespace Intel.GALDETRO.Services.Smbus
                     }
                 }
 
-                // ii equals the limit only if every attempt returned a bus error, because any
+                // attempt equals the limit only if every attempt returned a bus error, because any
                 // other result breaks out early.
-                if (ii == BUS_ERROR_MAX_RETRY)
+                if (attempt == BUS_ERROR_MAX_RETRY)
                 {
                     throw new Exception(string.Format("Bus error time out!"));
                 }
@@ -430,7 +430,7 @@ namespace Intel.GALDETRO.Services.Smbus
             {
 
                 deviceAddress = devAddr;
-                for (ii = 0; ii < BUS_ERROR_MAX_RETRY; ii++)
+                for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
 
                     // its a read operation, set LSB of slave address
@@ -458,7 +458,7 @@ namespace Intel.GALDETRO.Services.Smbus
                         break;
                     }
                 }
-                if (ii == BUS_ERROR_MAX_RETRY)
+                if (attempt == BUS_ERROR_MAX_RETRY)
                 {
                     throw new Exception(string.Format("Bus error time out!"));
                 }
@@ -497,7 +497,7 @@ namespace Intel.GALDETRO.Services.Smbus
             try
             {
                 deviceAddress = devAddr;
-                for (ii = 0; ii < BUS_ERROR_MAX_RETRY; ii++)
+                for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
                     //program slave address
                     hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)devAddr);
@@ -518,7 +518,7 @@ namespace Intel.GALDETRO.Services.Smbus
                         break;
                     }
                 }
-                if (ii == BUS_ERROR_MAX_RETRY)
+                if (attempt == BUS_ERROR_MAX_RETRY)
                 {
                     throw new Exception(string.Format("Bus error time out!"));
                 }
@@ -553,7 +553,7 @@ namespace Intel.GALDETRO.Services.Smbus
             try
             {
                 deviceAddress = devAddr;
-                for (ii = 0; ii < BUS_ERROR_MAX_RETRY; ii++)
+                for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
                     //program slave address
                     hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)((UInt32)(devAddr) | ((UInt32)data << 8)));
@@ -574,7 +574,7 @@ namespace Intel.GALDETRO.Services.Smbus
                         break;
                     }
                 }
-                if (ii == BUS_ERROR_MAX_RETRY)
+                if (attempt == BUS_ERROR_MAX_RETRY)
                 {
                     throw new Exception(string.Format("Bus error time out!"));
                 }
@@ -609,7 +609,7 @@ namespace Intel.GALDETRO.Services.Smbus
             try
             {
                 deviceAddress = devAddr;
-                for (ii = 0; ii < BUS_ERROR_MAX_RETRY; ii++)
+                for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
 
                     // its a read operation, set LSB of slave address
@@ -635,7 +635,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     }
                 }
 
-                if (ii == BUS_ERROR_MAX_RETRY)
+                if (attempt == BUS_ERROR_MAX_RETRY)
                 {
                     throw new Exception(string.Format("Bus error time out!"));
                 }
@@ -681,7 +681,7 @@ namespace Intel.GALDETRO.Services.Smbus
             try
             {
                 deviceAddress = devAddr;
-                for (ii = 0; ii < BUS_ERROR_MAX_RETRY; ii++)
+                for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
                     //program slave address
                     hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)(devAddr | ((UInt32)data0 << 0x8) | ((UInt32)data1 << 0x10)));
@@ -702,7 +702,7 @@ namespace Intel.GALDETRO.Services.Smbus
                         break;
                     }
                 }
-                if (ii == BUS_ERROR_MAX_RETRY)
+                if (attempt == BUS_ERROR_MAX_RETRY)
                 {
                     throw new Exception(string.Format("Bus error time out!"));
                 }
@@ -737,7 +737,7 @@ namespace Intel.GALDETRO.Services.Smbus
             try
             {
                 deviceAddress = devAddr;
-                for (ii = 0; ii < BUS_ERROR_MAX_RETRY; ii++)
+                for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
                     // its a read operation, set LSB of slave address
                     devAddr = (byte)(devAddr | 0x1);
@@ -761,7 +761,7 @@ namespace Intel.GALDETRO.Services.Smbus
                         break;
                     }
                 }
-                if (ii == BUS_ERROR_MAX_RETRY)
+                if (attempt == BUS_ERROR_MAX_RETRY)
                 {
                     throw new Exception(string.Format("Bus error time out!"));
                 }
