@@ -315,7 +315,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 //
                 if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 // Clear STATUS register
-                this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
             }
             catch (Exception ex)
             {
@@ -331,7 +331,7 @@ namespace Intel.GALDETRO.Services.Smbus
         /// <returns></returns>
         public byte ByteR(byte devAddr)
         {
-            byte smbBlockByfCNT = 0x44;     /* F0100  0100 */
+            byte smbByteWR = 0x44;     /* F0100  0100 */
 
             try
             {
@@ -343,7 +343,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     devAddr |= 0x01;
 
                      hif.HTIOwriteByte(smbaseAddress + SMB_OFF_TSA, devAddr);               
-                    this.hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCTL, smbBlockByfCNT);
+                    this.hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCTL, smbByteWR);
                     //
                     try
                     {
@@ -361,10 +361,9 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
                 //
                 if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
-                byte data;
-                data = this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD0);
+                byte data = this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD0);
                 //
-                this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
 
                 //read the data
                 return data;
@@ -383,7 +382,7 @@ namespace Intel.GALDETRO.Services.Smbus
         public void ByteW(byte devAddr, byte devOffset)
         {
             //
-            byte smbBlockByfCNT = 0x44;     /* F0100  0100 */
+            byte smbByteWR = 0x44;     /* F0100  0100 */
             try
             {
                 deviceAddress = devAddr;
@@ -393,7 +392,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 {
                     hif.HTIOwriteByte(smbaseAddress + SMB_OFF_TSA, devAddr);
                     this.hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCMD, devOffset);
-                    this.hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCTL, smbBlockByfCNT);
+                    this.hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCTL, smbByteWR);
 
                     //check bus error
                     try
@@ -413,7 +412,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 //
                 if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 //read status to clear status bits
-                this.hif.HTIOwriteByte(smbaseAddress, 0xbf);       
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);       
             }
             catch (Exception ex)
             {
@@ -463,7 +462,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
 
                 //read status to clear status bits
-                this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
             }
             catch (Exception ex)
             {
@@ -514,7 +513,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 //// reg: SMB Host Data 0
                 readData = this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD0);
                 //
-                this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
 
                 return readData;
             }
@@ -575,7 +574,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 if (attempt == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 //
                 //read status to clear status bits
-                this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
             }
             catch (Exception ex)
             {
@@ -593,7 +592,6 @@ namespace Intel.GALDETRO.Services.Smbus
         public byte[] WordDataR(byte devAddr, byte devOffset)
         {
             byte control;
-            byte readData0, readData1;
             //
             byte smbWordDataWR = 0x0C;    /* F0000 1100 */
             //
@@ -635,14 +633,11 @@ namespace Intel.GALDETRO.Services.Smbus
                 if (count == BUS_ERROR_MAX_RETRY) throw new Exception(string.Format("Bus error time out!"));
                 //
                 //// reg: SMB Host Data 0
-                readData0 = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD0);
+                readData[0] = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD0);
                 //
-                readData1 = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD1);
+                readData[1] = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD1);
                 //
-                readData[0] = readData0;
-                readData[1] = readData1;
-                //
-                this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
                 return readData;
             }
             catch (Exception ex)
@@ -685,7 +680,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 // Clears the stale status bits before starting, so the polling that follows only
                 // sees results from this transfer.
-                this.hif.HTIOwriteByte(smbaseAddress, 0xBf);
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
                 //
 
                control  = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HCTL);
@@ -782,7 +777,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 readBuffer[count + 1] = this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HBD);
             }
 
-            this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+            this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
             
             return readBuffer;
         }
@@ -816,7 +811,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 control = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HCTL);
                 //
                 control &= 0xdf;
-                control |= 0x1c;//SMB_HCTL_CMD_BLOCK_PROC
+                control |= SMB_HCTL_CMD_BLOCK_PROC;
                 //write control register to start command
                 hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCTL, control);         
                 //
@@ -829,7 +824,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HBD, data[i]);
                 }
 
-                this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
                 
                 control = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HCTL);
                 //
@@ -869,7 +864,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 readData[i] =this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HBD);
             }
 
-            this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+            this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
 
             return readData;
         }
@@ -933,7 +928,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
             readBuffer[1] = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HD1);
 
-            this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+            this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
 
             return readBuffer;
         }
@@ -948,7 +943,6 @@ namespace Intel.GALDETRO.Services.Smbus
         /// <returns></returns>
         public byte[] I2CRead(byte devAddr, byte offset, int numberOfBytes)
         {
-            byte I2CenableSetBit = SMB_HCFG_OFF;
             try
             {
 
@@ -969,7 +963,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 // 0x40 here has the same value as the start bit, so this write starts the transfer
                 // right away, and the read-modify-write that follows sets start again.
-                hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCTL, (byte)( I2CenableSetBit | SMB_HCTL_CMD_I2C_READ));
+                hif.HTIOwriteByte(smbaseAddress + SMB_OFF_HCTL, (byte)(SMB_HCFG_OFF | SMB_HCTL_CMD_I2C_READ));
 
                 byte control = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HCTL);
                 //
@@ -1032,7 +1026,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     readData[i] = this.hif.HTIOreadByte(smbaseAddress + SMB_OFF_HBD);
 
                     // Writing 0xBF clears the byte-done status so the next byte can be reported.
-                    hif.HTIOwriteByte(smbaseAddress, 0xbf);
+                    hif.HTIOwriteByte(smbaseAddress, bClearSticky);
                 }
                 //
                 tmp = hif.HTIOreadByte(smbaseAddress + SMB_OFF_HCTL);
@@ -1042,7 +1036,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 SetI2cEnable(false);
                 
-                this.hif.HTIOwriteByte(smbaseAddress, 0xbf);
+                this.hif.HTIOwriteByte(smbaseAddress, bClearSticky);
 
                 return readData;
             }
