@@ -191,7 +191,7 @@ namespace Intel.GALDETRO.Services.Smbus
             if ((status_value & 0xFF) == 0)
             {
                 // clear possible old status and return free state
-                hif.HTwriteUint(smbaseAddress, (UInt32)(status_value & 0xFFFFFF00 | 0xFF));
+                hif.HTwriteUint(smbaseAddress, status_value & 0xFFFFFF00 | SMB_HSTS_CLEARALL);
 
                 return 0; // non busy state
             }
@@ -209,7 +209,7 @@ namespace Intel.GALDETRO.Services.Smbus
             UInt32 tmp_value = 0;
 
             // perform soft reset
-            hif.HTwriteUint(smbaseAddress, 0xFF);
+            hif.HTwriteUint(smbaseAddress, SMB_HSTS_CLEARALL);
             // Zeroes all four bytes at offset 4: address, both data bytes and the block data byte.
             hif.HTwriteUint(smbaseAddress + 0x04, 0x0);
 
@@ -231,7 +231,7 @@ namespace Intel.GALDETRO.Services.Smbus
             hif.HTwriteUint(smbaseAddress + 0x0C, (tmp_value & 0xFFFF0000U));
 
             // at last clear any old statuses
-            hif.HTwriteUint(smbaseAddress, (UInt32)0xFF);
+            hif.HTwriteUint(smbaseAddress, SMB_HSTS_CLEARALL);
 
         }
 
@@ -296,7 +296,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
                             // Returned rather than thrown, so the calling loop can retry the whole
                             // transfer.
-                            return 8;
+                            return ERR_BUS_ERROR;
                         }
                     // Also taken for a zero nibble and for combined bits such as 0x03 or 0x06.
                     // Only the exact values 1, 2, 4 and 8 are handled above.
@@ -373,7 +373,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
 
-                    hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)devAddr);
+                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
                     // SMB_HCTL_START lands in bits 16-23 (HCTL). The QUICK value is 0, so OR-ing
                     // it into bits 0-7 adds nothing.
                     hif.HTwriteUint(smbaseAddress, (UInt32)((((UInt32)SMB_HCTL_START & 0xff) << 16) | (UInt32)SMB_HCTL_CMD_QUICK));
@@ -402,7 +402,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 // This clear only runs after a successful status. Exceptions leave the status
                 // register as it was.
-                hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky & 0xff));
+                hif.HTwriteUint(smbaseAddress, bClearSticky);
 
 
             }
@@ -423,7 +423,7 @@ namespace Intel.GALDETRO.Services.Smbus
         {
 
 
-            UInt32 status_value = 0;
+            UInt32 data_value = 0;
 
 
             try
@@ -437,7 +437,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     devAddr = (byte)(devAddr | 0x1);
 
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)devAddr);
+                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
 
 
                     // initiate quick read and start data transfer
@@ -464,13 +464,13 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
 
                 //read back the result (dword is single byte read and '00' padded)
-                status_value = hif.HTreadUint(smbaseAddress + 0x04);
+                data_value = hif.HTreadUint(smbaseAddress + 0x04);
 
                 // clear sticky bits of status and also clear interrupt bit
-                hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky & 0xff));
+                hif.HTwriteUint(smbaseAddress, bClearSticky);
 
                 // HD0 sits in bits 8-15. Example: a read of 0x0000A51E returns 0xA5.
-                return (byte)((status_value & 0xFF00) >> 8);
+                return (byte)((data_value & 0xFF00) >> 8);
 
 
             }
@@ -500,7 +500,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)devAddr);
+                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
 
                     // initiate quick read and start data transfer
                     hif.HTwriteUint(smbaseAddress, (UInt32)(hctl << 16 | (UInt32)devOffset << 24));
@@ -524,7 +524,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
 
                 // clear sticky bits of status and also clear interrupt bit
-                hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky & 0xff));
+                hif.HTwriteUint(smbaseAddress, bClearSticky);
 
             }
             catch (Exception ex)
@@ -580,7 +580,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
 
                 // clear sticky bits of status and also clear interrupt bit
-                hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky & 0xff));
+                hif.HTwriteUint(smbaseAddress, bClearSticky);
 
             }
             catch (Exception ex)
@@ -604,7 +604,7 @@ namespace Intel.GALDETRO.Services.Smbus
         {
 
             byte hctl = 0x08 | SMB_HCTL_START;
-            UInt32 status_value = 0;
+            UInt32 data_value = 0;
 
             try
             {
@@ -616,7 +616,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     devAddr = (byte)(devAddr | 0x1);
 
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)devAddr);
+                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
 
                     // set Start Bit of HCntl register
                     hif.HTwriteUint(smbaseAddress, (UInt32)(hctl << 16 | (UInt32)devOffset << 24));
@@ -642,15 +642,15 @@ namespace Intel.GALDETRO.Services.Smbus
 
 
                 //read back the result (dword is single byte read and '00' padded)
-                status_value = hif.HTreadUint(smbaseAddress + 0x04);
+                data_value = hif.HTreadUint(smbaseAddress + 0x04);
 
 
 
                 // clear sticky bits of status and also clear interrupt bit
-                hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky & 0xff));
+                hif.HTwriteUint(smbaseAddress, bClearSticky);
 
                 // Takes HD0 from bits 8-15 of the offset-4 dword.
-                return (byte)((status_value & 0xFF00) >> 8);
+                return (byte)((data_value & 0xFF00) >> 8);
 
 
             }
@@ -708,7 +708,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
 
                 // clear sticky bits of status and also clear interrupt bit
-                hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky & 0xFF));
+                hif.HTwriteUint(smbaseAddress, bClearSticky);
 
             }
             catch (Exception ex)
@@ -731,7 +731,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
             byte hctl = 0x0C | SMB_HCTL_START;
             byte[] data = new byte[2];
-            UInt32 status_value = 0;
+            UInt32 data_value = 0;
 
 
             try
@@ -743,7 +743,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     devAddr = (byte)(devAddr | 0x1);
 
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)devAddr);
+                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
 
                     // set Start Bit of HCntl register
                     hif.HTwriteUint(smbaseAddress, (UInt32)(hctl << 16 | (UInt32)devOffset << 24));
@@ -767,20 +767,20 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
 
                 // this is not needed but this is sample code
-                var temp0 = hif.HTreadByte( smbaseAddress + 0x5);
+                hif.HTreadByte( smbaseAddress + 0x5);
                 // These single-byte reads of HD0 and HD1 are not used. The result is taken from
                 // the dword read below.
-                var temp1 = hif.HTreadByte( smbaseAddress + 0x6);
+                hif.HTreadByte( smbaseAddress + 0x6);
 
                 //read back the result (dword is single byte read and '00' padded)
-                status_value = hif.HTreadUint(smbaseAddress + 0x04);
+                data_value = hif.HTreadUint(smbaseAddress + 0x04);
 
                 // Example: a read of 0x0012340A yields data[0] = 0x34 and data[1] = 0x12.
-                data[0] = (byte)((status_value & 0xFF00) >> 8);
-                data[1] = (byte)((status_value & 0xFF0000) >> 16);
+                data[0] = (byte)((data_value & 0xFF00) >> 8);
+                data[1] = (byte)((data_value & 0xFF0000) >> 16);
 
                 // clear sticky bits of status and also clear interrupt bit
-                hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky & 0xff));
+                hif.HTwriteUint(smbaseAddress, bClearSticky);
 
                 return data;
 
@@ -811,7 +811,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
             UInt32 regValue = 0;
             uint command_value = 0;
-            UInt32 status_value = 0;
+            UInt32 data_value = 0;
             byte busErrStatus = 0;
             UInt32 attempt;
             deviceAddress = devAddress;
@@ -836,7 +836,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 // Read back so that each data write keeps the TSA, HD0 and HD1 bytes just
                 // programmed and only changes HBD.
-                status_value = hif.HTreadUint(smbaseAddress + 0x4);
+                data_value = hif.HTreadUint(smbaseAddress + 0x4);
 
                 /* Clear stale status */
                 hif.HTreadUint(smbaseAddress);
@@ -845,8 +845,8 @@ namespace Intel.GALDETRO.Services.Smbus
                 {
                     // Replaces bits 24-31 with the next data byte. Example: 0x000302A0 with byte
                     // 0x7E becomes 0x7E0302A0.
-                    status_value = ((status_value & 0x00FFFFFF) | ((UInt32)data[i]) << 24);
-                    hif.HTwriteUint(smbaseAddress + 0x4, status_value);
+                    data_value = ((data_value & 0x00FFFFFF) | ((UInt32)data[i]) << 24);
+                    hif.HTwriteUint(smbaseAddress + 0x4, data_value);
                 }
 
                 // start transaction by setting SMBus_HCTL_START
@@ -946,7 +946,7 @@ namespace Intel.GALDETRO.Services.Smbus
             }
 
             // clear sticky bits of status and also clear interrupt bit
-            hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky));
+            hif.HTwriteUint(smbaseAddress, bClearSticky);
 
             return data;
         }
@@ -977,8 +977,8 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 // HCTL is set together with HCMD here, but only a START-free copy is written.
                 // START is OR-ed into the same value after the data is loaded.
-                var temp = (((UInt32)offset << 24) | (hctl << 16));
-                hif.HTwriteUint(smbaseAddress, temp);
+                var command_value = (((UInt32)offset << 24) | (hctl << 16));
+                hif.HTwriteUint(smbaseAddress, command_value);
 
                 var regValue = hif.HTreadUint(smbaseAddress + 0x0C);
                 regValue = regValue & 0xFFFF00FF;
@@ -986,19 +986,19 @@ namespace Intel.GALDETRO.Services.Smbus
 
 
                 /* Clear stale status */
-                var status = hif.HTreadUint(smbaseAddress + 0x4);
+                var data_value = hif.HTreadUint(smbaseAddress + 0x4);
                 hif.HTreadUint(smbaseAddress);
 
 
-                for (var ii1 = 0; ii1 < data.Length; ii1++)
+                for (var i = 0; i < data.Length; i++)
                 {
 
-                    status = ((status & 0x00FFFFFF) | (((UInt32)data[ii1]) << 24));
-                    hif.HTwriteUint(smbaseAddress + 0x4, status);
+                    data_value = ((data_value & 0x00FFFFFF) | (((UInt32)data[i]) << 24));
+                    hif.HTwriteUint(smbaseAddress + 0x4, data_value);
                 }
 
                 /* start transaction by setting SMBus_HCTL_START */
-                hif.HTwriteUint(smbaseAddress, (UInt32)(temp | ((UInt32)SMB_HCTL_START << 16)));
+                hif.HTwriteUint(smbaseAddress, (UInt32)(command_value | ((UInt32)SMB_HCTL_START << 16)));
                 try
                 {
                     status_value = GetSmbusStatus();
@@ -1023,8 +1023,8 @@ namespace Intel.GALDETRO.Services.Smbus
             // number of bytes sent.
             var dataReceived = ((hif.HTreadUint(smbaseAddress + 0x4) & 0xFF00) >> 8);
 
-            byte[] data2 = new byte[dataReceived + 1];
-            data2[0] = (byte)dataReceived;
+            byte[] readData = new byte[dataReceived + 1];
+            readData[0] = (byte)dataReceived;
 
             // This status read happens between reading the count and draining HBD, in the same
             // place as in BlockRead.
@@ -1033,14 +1033,14 @@ namespace Intel.GALDETRO.Services.Smbus
             for (var i = 0; i < dataReceived; i++)
             {
 
-                data2[i + 1] = (byte)((hif.HTreadUint(smbaseAddress + 0x4) & 0xFF000000) >> 24);
+                readData[i + 1] = (byte)((hif.HTreadUint(smbaseAddress + 0x4) & 0xFF000000) >> 24);
             }
 
 
             // clear sticky bits of status and also clear interrupt bit
-            hif.HTwriteUint(smbaseAddress, (byte)(bClearSticky));
+            hif.HTwriteUint(smbaseAddress, bClearSticky);
 
-            return data2;
+            return readData;
 
         }
         /// <summary>
@@ -1102,10 +1102,10 @@ namespace Intel.GALDETRO.Services.Smbus
 
 
             // this operation is not needed, its just sample code
-            var temp0 = hif.HTreadByte(smbaseAddress + 0x6);
+            hif.HTreadByte(smbaseAddress + 0x6);
 
             // clear sticky bits of status and also clear interrupt bit
-            hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky));
+            hif.HTwriteUint(smbaseAddress, bClearSticky);
 
             return data;
 
@@ -1121,7 +1121,6 @@ namespace Intel.GALDETRO.Services.Smbus
         /// <returns>the bytes read</returns>
         public byte[] I2CRead(byte devAddr, byte offset, int numberOfBytes)
         {
-            byte I2CenableSetBit = SMB_HCFG_OFF;
             UInt32 regValue;
             UInt32 status;
 
@@ -1140,11 +1139,11 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 // lowest bit specify it's a reading command, offset goes to HD1
                 devAddr |= 0x01;
-                hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)devAddr | ((UInt32)offset << 16));
+                hif.HTwriteUint(smbaseAddress + 0x4, devAddr | ((UInt32)offset << 16));
 
                 // As in SmbusIO, 0x40 is also the start bit: this write starts the transfer and the
                 // read-modify-write that follows starts it again.
-                hif.HTwriteUint(smbaseAddress, (UInt32)(I2CenableSetBit | SMB_HCTL_CMD_I2C_READ) << 16);
+                hif.HTwriteUint(smbaseAddress, (UInt32)(SMB_HCFG_OFF | SMB_HCTL_CMD_I2C_READ) << 16);
 
                 regValue = hif.HTreadUint(smbaseAddress);
                 hif.HTwriteUint(smbaseAddress, (regValue & 0xFFFFFF00) | ((UInt32)SMB_HCTL_START << 16));
@@ -1203,7 +1202,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 SetI2cEnable(false);
 
-                hif.HTwriteUint(smbaseAddress, (UInt32)(bClearSticky & 0xff));
+                hif.HTwriteUint(smbaseAddress, bClearSticky);
 
                 return readData;
             }
