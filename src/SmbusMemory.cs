@@ -211,7 +211,7 @@ namespace Intel.GALDETRO.Services.Smbus
             // perform soft reset
             hif.HTwriteUint(smbaseAddress, SMB_HSTS_CLEARALL);
             // Zeroes all four bytes at offset 4: address, both data bytes and the block data byte.
-            hif.HTwriteUint(smbaseAddress + 0x04, 0x0);
+            hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, 0x0);
 
             // flush old status
             hif.HTreadUint(smbaseAddress);
@@ -220,15 +220,15 @@ namespace Intel.GALDETRO.Services.Smbus
             hif.HTreadUint(smbaseAddress);
 
             // reset sticky bits
-            tmp_value = hif.HTreadUint(smbaseAddress + 0x08);
+            tmp_value = hif.HTreadUint(smbaseAddress + SMB_OFF_PEC);
             // The mask 0xFF00FF00 clears bytes 0x08 (PEC) and 0x0A (SD_L) and keeps bytes 0x09 and
             // 0x0B.
-            hif.HTwriteUint(smbaseAddress + 0x08, (tmp_value & 0xFF00FF00U));
+            hif.HTwriteUint(smbaseAddress + SMB_OFF_PEC, (tmp_value & 0xFF00FF00U));
 
-            tmp_value = hif.HTreadUint(smbaseAddress + 0x0C);
+            tmp_value = hif.HTreadUint(smbaseAddress + SMB_OFF_AUXS);
             // The mask 0xFFFF0000 clears both AUXS and AUXC, which also turns off the E32B bit set
             // by the block transfers.
-            hif.HTwriteUint(smbaseAddress + 0x0C, (tmp_value & 0xFFFF0000U));
+            hif.HTwriteUint(smbaseAddress + SMB_OFF_AUXS, (tmp_value & 0xFFFF0000U));
 
             // at last clear any old statuses
             hif.HTwriteUint(smbaseAddress, SMB_HSTS_CLEARALL);
@@ -373,7 +373,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
 
-                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
+                    hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, devAddr);
                     // SMB_HCTL_START lands in bits 16-23 (HCTL). The QUICK value is 0, so OR-ing
                     // it into bits 0-7 adds nothing.
                     hif.HTwriteUint(smbaseAddress, (UInt32)((((UInt32)SMB_HCTL_START & 0xff) << 16) | (UInt32)SMB_HCTL_CMD_QUICK));
@@ -437,7 +437,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     devAddr = (byte)(devAddr | 0x1);
 
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
+                    hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, devAddr);
 
 
                     // initiate quick read and start data transfer
@@ -464,7 +464,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
 
                 //read back the result (dword is single byte read and '00' padded)
-                data_value = hif.HTreadUint(smbaseAddress + 0x04);
+                data_value = hif.HTreadUint(smbaseAddress + SMB_OFF_TSA);
 
                 // clear sticky bits of status and also clear interrupt bit
                 hif.HTwriteUint(smbaseAddress, bClearSticky);
@@ -500,7 +500,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
+                    hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, devAddr);
 
                     // initiate quick read and start data transfer
                     hif.HTwriteUint(smbaseAddress, (UInt32)(hctl << 16 | (UInt32)devOffset << 24));
@@ -556,7 +556,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)((UInt32)(devAddr) | ((UInt32)data << 8)));
+                    hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, (UInt32)((UInt32)(devAddr) | ((UInt32)data << 8)));
 
                     // initiate quick read and start data transfer
                     hif.HTwriteUint(smbaseAddress, (UInt32)(hctl << 16 | (UInt32)devOffset << 24));
@@ -616,7 +616,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     devAddr = (byte)(devAddr | 0x1);
 
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
+                    hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, devAddr);
 
                     // set Start Bit of HCntl register
                     hif.HTwriteUint(smbaseAddress, (UInt32)(hctl << 16 | (UInt32)devOffset << 24));
@@ -642,7 +642,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
 
                 //read back the result (dword is single byte read and '00' padded)
-                data_value = hif.HTreadUint(smbaseAddress + 0x04);
+                data_value = hif.HTreadUint(smbaseAddress + SMB_OFF_TSA);
 
 
 
@@ -684,7 +684,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
                 {
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)(devAddr | ((UInt32)data0 << 0x8) | ((UInt32)data1 << 0x10)));
+                    hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, (UInt32)(devAddr | ((UInt32)data0 << 0x8) | ((UInt32)data1 << 0x10)));
 
                     // initiate quick read and start data transfer
                     hif.HTwriteUint(smbaseAddress, (UInt32)(hctl << 16 | (UInt32)devOffset << 24));
@@ -743,7 +743,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     devAddr = (byte)(devAddr | 0x1);
 
                     //program slave address
-                    hif.HTwriteUint(smbaseAddress + 0x4, devAddr);
+                    hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, devAddr);
 
                     // set Start Bit of HCntl register
                     hif.HTwriteUint(smbaseAddress, (UInt32)(hctl << 16 | (UInt32)devOffset << 24));
@@ -767,13 +767,13 @@ namespace Intel.GALDETRO.Services.Smbus
                 }
 
                 // this is not needed but this is sample code
-                hif.HTreadByte( smbaseAddress + 0x5);
+                hif.HTreadByte( smbaseAddress + SMB_OFF_HD0);
                 // These single-byte reads of HD0 and HD1 are not used. The result is taken from
                 // the dword read below.
-                hif.HTreadByte( smbaseAddress + 0x6);
+                hif.HTreadByte( smbaseAddress + SMB_OFF_HD1);
 
                 //read back the result (dword is single byte read and '00' padded)
-                data_value = hif.HTreadUint(smbaseAddress + 0x04);
+                data_value = hif.HTreadUint(smbaseAddress + SMB_OFF_TSA);
 
                 // Example: a read of 0x0012340A yields data[0] = 0x34 and data[1] = 0x12.
                 data[0] = (byte)((data_value & 0xFF00) >> 8);
@@ -820,7 +820,7 @@ namespace Intel.GALDETRO.Services.Smbus
             {
 
                 //set the client address register to this value  T-open, S&W can be configured via AUX register
-                hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)((devAddress & 0xFE) | (UInt32)(data.Length<<8)));
+                hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, (UInt32)((devAddress & 0xFE) | (UInt32)(data.Length<<8)));
 
                 // set device offset and command code
                 command_value = (((UInt32)offset) << 24) | ((UInt32)SMB_HCTL_CMD_BLOCK << 16);
@@ -828,15 +828,15 @@ namespace Intel.GALDETRO.Services.Smbus
                 // before the buffer is loaded.
                 hif.HTwriteUint(smbaseAddress, command_value);
 
-                regValue = hif.HTreadUint(smbaseAddress + 0x0C);
+                regValue = hif.HTreadUint(smbaseAddress + SMB_OFF_AUXS);
                 // Clears only the AUXC byte (bits 8-15) and keeps AUXS and the top two bytes. Then
                 // E32B is OR-ed in.
                 regValue = regValue & 0xFFFF00FF;
-                hif.HTwriteUint(smbaseAddress + 0x0C, ((UInt32)(regValue)) | ((UInt32)SMB_AUXC_E32B << 8));
+                hif.HTwriteUint(smbaseAddress + SMB_OFF_AUXS, ((UInt32)(regValue)) | ((UInt32)SMB_AUXC_E32B << 8));
 
                 // Read back so that each data write keeps the TSA, HD0 and HD1 bytes just
                 // programmed and only changes HBD.
-                data_value = hif.HTreadUint(smbaseAddress + 0x4);
+                data_value = hif.HTreadUint(smbaseAddress + SMB_OFF_TSA);
 
                 /* Clear stale status */
                 hif.HTreadUint(smbaseAddress);
@@ -846,7 +846,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     // Replaces bits 24-31 with the next data byte. Example: 0x000302A0 with byte
                     // 0x7E becomes 0x7E0302A0.
                     data_value = ((data_value & 0x00FFFFFF) | ((UInt32)data[i]) << 24);
-                    hif.HTwriteUint(smbaseAddress + 0x4, data_value);
+                    hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, data_value);
                 }
 
                 // start transaction by setting SMBus_HCTL_START
@@ -894,14 +894,14 @@ namespace Intel.GALDETRO.Services.Smbus
             for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
             {
                 //set the client address register to this value  T-open, S&W can be configured via AUX register
-                hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)((byte)(devAddress | 0x1)));
+                hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, (UInt32)((byte)(devAddress | 0x1)));
 
                 // set device offset and command code
                 hif.HTwriteUint(smbaseAddress, (((UInt32)offset) << 24) | ((UInt32)SMB_HCTL_CMD_BLOCK << 16));
 
-                regValue = hif.HTreadUint(smbaseAddress + 0x0C);
+                regValue = hif.HTreadUint(smbaseAddress + SMB_OFF_AUXS);
                 regValue = regValue & 0xFFFF00FF;
-                hif.HTwriteUint(smbaseAddress + 0x0C, ((UInt32)(regValue)) | ((UInt32)SMB_AUXC_E32B << 8));
+                hif.HTwriteUint(smbaseAddress + SMB_OFF_AUXS, ((UInt32)(regValue)) | ((UInt32)SMB_AUXC_E32B << 8));
 
                 // start transaction by setting SMBus_HCTL_START
                 regValue = hif.HTreadUint(smbaseAddress);
@@ -930,7 +930,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
             // HD0 holds the byte count the device returned, in the range 0-255. The array can
             // therefore hold up to 256 entries.
-            var dataReceived = ((hif.HTreadUint(smbaseAddress + 0x4) & 0xFF00) >> 8);
+            var dataReceived = ((hif.HTreadUint(smbaseAddress + SMB_OFF_TSA) & 0xFF00) >> 8);
 
             // get the data from HST_D0 register
             regValue = hif.HTreadUint(smbaseAddress);
@@ -942,7 +942,7 @@ namespace Intel.GALDETRO.Services.Smbus
             // number of reads must equal the count.
             for (var i = 0; i < dataReceived; i++)
             {
-                data[i + 1] = (byte)((hif.HTreadUint(smbaseAddress + 0x4) & 0xFF000000) >> 24);
+                data[i + 1] = (byte)((hif.HTreadUint(smbaseAddress + SMB_OFF_TSA) & 0xFF000000) >> 24);
             }
 
             // clear sticky bits of status and also clear interrupt bit
@@ -967,7 +967,7 @@ namespace Intel.GALDETRO.Services.Smbus
             for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
             {
                 //set the client address register to this value  T-open, S&W can be configured via AUX register
-                hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)((devAddress & 0xFE) | (UInt32)(data.Length << 8)));
+                hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, (UInt32)((devAddress & 0xFE) | (UInt32)(data.Length << 8)));
 
                 // Keeps the current HCTL bits, clears LAST_BYTE (0x20) and selects the 0x1C
                 // block-process command. Example: a current HCTL of 0x60 becomes 0x5C.
@@ -980,13 +980,13 @@ namespace Intel.GALDETRO.Services.Smbus
                 var command_value = (((UInt32)offset << 24) | (hctl << 16));
                 hif.HTwriteUint(smbaseAddress, command_value);
 
-                var regValue = hif.HTreadUint(smbaseAddress + 0x0C);
+                var regValue = hif.HTreadUint(smbaseAddress + SMB_OFF_AUXS);
                 regValue = regValue & 0xFFFF00FF;
-                hif.HTwriteUint(smbaseAddress + 0x0C, (UInt32)((UInt32)(regValue) | ((UInt32)SMB_AUXC_E32B << 8)));
+                hif.HTwriteUint(smbaseAddress + SMB_OFF_AUXS, (UInt32)((UInt32)(regValue) | ((UInt32)SMB_AUXC_E32B << 8)));
 
 
                 /* Clear stale status */
-                var data_value = hif.HTreadUint(smbaseAddress + 0x4);
+                var data_value = hif.HTreadUint(smbaseAddress + SMB_OFF_TSA);
                 hif.HTreadUint(smbaseAddress);
 
 
@@ -994,7 +994,7 @@ namespace Intel.GALDETRO.Services.Smbus
                 {
 
                     data_value = ((data_value & 0x00FFFFFF) | (((UInt32)data[i]) << 24));
-                    hif.HTwriteUint(smbaseAddress + 0x4, data_value);
+                    hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, data_value);
                 }
 
                 /* start transaction by setting SMBus_HCTL_START */
@@ -1021,7 +1021,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
             // The count returned by the device is read from HD0 after the transaction, not the
             // number of bytes sent.
-            var dataReceived = ((hif.HTreadUint(smbaseAddress + 0x4) & 0xFF00) >> 8);
+            var dataReceived = ((hif.HTreadUint(smbaseAddress + SMB_OFF_TSA) & 0xFF00) >> 8);
 
             byte[] readData = new byte[dataReceived + 1];
             readData[0] = (byte)dataReceived;
@@ -1033,7 +1033,7 @@ namespace Intel.GALDETRO.Services.Smbus
             for (var i = 0; i < dataReceived; i++)
             {
 
-                readData[i + 1] = (byte)((hif.HTreadUint(smbaseAddress + 0x4) & 0xFF000000) >> 24);
+                readData[i + 1] = (byte)((hif.HTreadUint(smbaseAddress + SMB_OFF_TSA) & 0xFF000000) >> 24);
             }
 
 
@@ -1067,7 +1067,7 @@ namespace Intel.GALDETRO.Services.Smbus
             for (attempt = 0; attempt < BUS_ERROR_MAX_RETRY; attempt++)
             {
                 //set the client address register to this value  T-open, S&W can be configured via AUX register
-                hif.HTwriteUint(smbaseAddress + 0x4, (UInt32)(devAddress & 0xFE) | ((UInt32)data0 << 8) | ((UInt32)data1 << 16));
+                hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, (UInt32)(devAddress & 0xFE) | ((UInt32)data0 << 8) | ((UInt32)data1 << 16));
 
                 // set device offset, set command code, set start bit and do block read write 
                 hif.HTwriteUint(smbaseAddress, (UInt32)(((UInt32)cmd << 24) | ((UInt32)SMB_HCTL_CMD_PROCESS << 16) | ((UInt32)SMB_HCTL_START << 16)));
@@ -1092,7 +1092,7 @@ namespace Intel.GALDETRO.Services.Smbus
             }
 
             // get the data from HST_D0 register
-            regValue = hif.HTreadUint(smbaseAddress + 0x4);
+            regValue = hif.HTreadUint(smbaseAddress + SMB_OFF_TSA);
 
 
             byte[] data = new byte[2];
@@ -1102,7 +1102,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
 
             // this operation is not needed, its just sample code
-            hif.HTreadByte(smbaseAddress + 0x6);
+            hif.HTreadByte(smbaseAddress + SMB_OFF_HD1);
 
             // clear sticky bits of status and also clear interrupt bit
             hif.HTwriteUint(smbaseAddress, bClearSticky);
@@ -1134,12 +1134,12 @@ namespace Intel.GALDETRO.Services.Smbus
                 hif.HTwriteUint(smbaseAddress, (UInt32)SMB_HCTL_CMD_I2C_READ << 16);
 
                 // clear AUXC, so that HCTL reads leave the HBD index alone
-                regValue = hif.HTreadUint(smbaseAddress + 0x0C);
-                hif.HTwriteUint(smbaseAddress + 0x0C, regValue & 0xFFFF00FF);
+                regValue = hif.HTreadUint(smbaseAddress + SMB_OFF_AUXS);
+                hif.HTwriteUint(smbaseAddress + SMB_OFF_AUXS, regValue & 0xFFFF00FF);
 
                 // lowest bit specify it's a reading command, offset goes to HD1
                 devAddr |= 0x01;
-                hif.HTwriteUint(smbaseAddress + 0x4, devAddr | ((UInt32)offset << 16));
+                hif.HTwriteUint(smbaseAddress + SMB_OFF_TSA, devAddr | ((UInt32)offset << 16));
 
                 // As in SmbusIO, 0x40 is also the start bit: this write starts the transfer and the
                 // read-modify-write that follows starts it again.
@@ -1190,7 +1190,7 @@ namespace Intel.GALDETRO.Services.Smbus
                     while ((status & 0x80) == 0x80);
 
                     // HBD is bits 24-31 of the offset-4 dword
-                    readData[i] = (byte)((hif.HTreadUint(smbaseAddress + 0x4) & 0xFF000000) >> 24);
+                    readData[i] = (byte)((hif.HTreadUint(smbaseAddress + SMB_OFF_TSA) & 0xFF000000) >> 24);
 
                     // clears the byte-done status and keeps HCTL and HCMD
                     hif.HTwriteUint(smbaseAddress, (status & 0xFFFFFF00) | bClearSticky);
