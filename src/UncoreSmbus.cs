@@ -246,7 +246,7 @@ namespace Intel.GALDETRO.Services.Smbus
 
                 smbCmdReg = 0;
                 smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, offset, SMB_CMD_BITS.SMB_BA.startBit, SMB_CMD_BITS.SMB_BA.endBit);
-                smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, (uint)devAddr, SMB_CMD_BITS.SMB_SA.startBit, SMB_CMD_BITS.SMB_SA.endBit);
+                smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, devAddr, SMB_CMD_BITS.SMB_SA.startBit, SMB_CMD_BITS.SMB_SA.endBit);
                 smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, 0x0, SMB_CMD_BITS.SMB_WRT_CMD.startBit, SMB_CMD_BITS.SMB_WRT_CMD.endBit);//SMB_WRT_CMD =0 read
                 smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, 0x0, SMB_CMD_BITS.SMB_WRT_PNTR.startBit, SMB_CMD_BITS.SMB_WRT_PNTR.endBit);
                 smbCmdReg = tutilities.BitsOperations.SetRegisterSubValue(smbCmdReg, (uint)this._smbusWordAccess, SMB_CMD_BITS.SMB_WORD_ACCESS.startBit, SMB_CMD_BITS.SMB_WORD_ACCESS.endBit);
