@@ -15,8 +15,8 @@ namespace Smbus.Tests
     public class SmbusTests
     {
         // where the simulated controller's BARs point
-        private const uint IoBase = 0xEFA0;
-        private const ulong MemoryBase = 0x1FE010000;
+        internal const uint IoBase = 0xEFA0;
+        internal const ulong MemoryBase = 0x1FE010000;
 
         private static IHostInterface Hif(HostInterfaceType type = HostInterfaceType.PCI)
         {

@@ -8,8 +8,6 @@ namespace Smbus.Tests
     /// </summary>
     internal class StuckStatusHostInterface : IHostInterface
     {
-        private const uint IoBase = 0xEFA0;
-        private const ulong MemoryBase = 0x1FE010000;
         private const uint UncoreStat = 0x180;
 
         private readonly IHostInterface machine;
@@ -48,7 +46,7 @@ namespace Smbus.Tests
 
         public byte HTIOreadByte(uint port)
         {
-            return Status != null && port == IoBase ? (byte)Status.Value : machine.HTIOreadByte(port);
+            return Status != null && port == SmbusTests.IoBase ? (byte)Status.Value : machine.HTIOreadByte(port);
         }
 
         public void HTIOwriteByte(uint port, byte value)
@@ -58,7 +56,7 @@ namespace Smbus.Tests
 
         public uint HTreadUint(ulong address)
         {
-            return Status != null && address == MemoryBase ? (machine.HTreadUint(address) & 0xFFFFFF00) | Status.Value : machine.HTreadUint(address);
+            return Status != null && address == SmbusTests.MemoryBase ? (machine.HTreadUint(address) & 0xFFFFFF00) | Status.Value : machine.HTreadUint(address);
         }
 
         public void HTwriteUint(ulong address, uint value)
@@ -68,7 +66,7 @@ namespace Smbus.Tests
 
         public byte HTreadByte(ulong address)
         {
-            return Status != null && address == MemoryBase ? (byte)Status.Value : machine.HTreadByte(address);
+            return Status != null && address == SmbusTests.MemoryBase ? (byte)Status.Value : machine.HTreadByte(address);
         }
 
         public string GetInterfaceName()
